@@ -7,7 +7,6 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Threading.Tasks;
 using FellowOakDicom;
-using FellowOakDicom.Imaging;
 using FellowOakDicom.Network;
 using FellowOakDicom.Network.Client;
 using RabbitMq;
@@ -78,9 +77,8 @@ namespace DICOM
                     {
                         FileETL dicomFileETL = new FileETL();
                         dicomFileETL.Key = request.SOPInstanceUID.UID;
-                        // The error message carries only the SOP Instance UID as the key, and Type
-                        // is left at its default.
-                        SendQueue(new QueueDicomFileETL { File = dicomFileETL, Status = DicomUploadStatus.Error, UserId = userId, UploadId = uploadId });
+                        // The error message carries only the SOP Instance UID as the key.
+                        SendQueue(new QueueDicomFileETL { File = dicomFileETL, Status = DicomUploadStatus.Error, UserId = userId, UploadId = uploadId, Type = type });
 
                         Console.WriteLine($"Error C-STORE request for SOP Instance UID: {request.SOPInstanceUID}");
                     }
@@ -372,7 +370,7 @@ namespace DICOM
             try
             {
                 List<DicomSeries> series = new List<DicomSeries>();
-                var request = DicomCFindRequest.CreateSeriesQuery(studyInstanceUID: studyInstanceUID);
+                var request = DicomCFindRequest.CreateSeriesQuery(studyInstanceUid: studyInstanceUID);
                 request.OnResponseReceived = (rq, rp) =>
                 {
                     Console.WriteLine("C-FIND Series request OnResponseReceived status: " + rp.Status);
@@ -536,7 +534,7 @@ namespace DICOM
                         instanceRequest.OnResponseReceived = (rq, rp) =>
                         {
                             // Unlike the single-series query, a present but blank SOPInstanceUID
-                            // is still collected here, and Level is left at its default.
+                            // is still collected here.
                             if (rp.Dataset != null &&
                                 rp.Dataset.Contains(DicomTag.SOPInstanceUID))
                             {
@@ -545,7 +543,8 @@ namespace DICOM
                                     SopInstanceUid = rp.Dataset.GetString(DicomTag.SOPInstanceUID),
                                     SeriesInstanceUid = rp.Dataset!.GetString(DicomTag.SeriesInstanceUID),
                                     Modality = rp.Dataset!.GetString(DicomTag.Modality),
-                                    SopClassUid = rp.Dataset!.GetString(DicomTag.SOPClassUID),                                    
+                                    SopClassUid = rp.Dataset!.GetString(DicomTag.SOPClassUID),
+                                    Level = DicomLevel.Instance,
                                     InstanceNumber = rp.Dataset!.Contains(DicomTag.InstanceNumber) && !string.IsNullOrWhiteSpace(rp.Dataset.GetString(DicomTag.InstanceNumber))
                                         ? rp.Dataset.GetString(DicomTag.InstanceNumber)
                                         : null
@@ -605,6 +604,7 @@ namespace DICOM
                                 SeriesInstanceUid = rp.Dataset!.GetString(DicomTag.SeriesInstanceUID),
                                 Modality = rp.Dataset!.GetString(DicomTag.Modality),
                                 SopClassUid = rp.Dataset!.GetString(DicomTag.SOPClassUID),
+                                Level = DicomLevel.Instance,
                                 InstanceNumber = rp.Dataset!.Contains(DicomTag.InstanceNumber) && !string.IsNullOrWhiteSpace(rp.Dataset.GetString(DicomTag.InstanceNumber))
                                     ? rp.Dataset.GetString(DicomTag.InstanceNumber)
                                     : null
@@ -1007,30 +1007,31 @@ namespace DICOM
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", authHeader);
 
 
-                // This returns the instance list of the first series whose request succeeds and
-                // does not continue to later series. Null means no series list could be loaded at
-                // all.
+                // This gathers the instances of every series of the patient. Null means no series
+                // list could be loaded at all.
+                List<DicomInstance> AllInstances = null;
                 var Studies = await LoadStudies(user, password, requestUrl, patientId);
                 if (Studies != null)
                 {
                     foreach (var study in Studies)
                     {
-                        var Series = await LoadSeries(user, password, requestUrl, study.StudyInstanceUid);
+                        var Series = await LoadSeries(user, password, requestUrl, study.Id);
                         if (Series != null)
                         {
+                            AllInstances ??= [];
                             foreach (var serie in Series)
                             {
-                                var Instances = await LoadInstances(user, password, requestUrl, serie.SeriesInstanceUid);
+                                var Instances = await LoadInstances(user, password, requestUrl, serie.Id);
                                 if (Instances != null)
                                 {
-                                    return Instances;
+                                    AllInstances.AddRange(Instances);
                                 }
                             }
                         }
                     }
                 }
 
-                return null;
+                return AllInstances;
             }
             catch (Exception ex)
             {
@@ -1179,9 +1180,7 @@ namespace DICOM
                         FileETL dicomFileETL = new FileETL();
                         dicomFileETL.Key = key;
                         dicomFileETL.SizeBytes = 0;
-                        // The queued name uses the "Instance-" prefix while the stored key uses
-                        // "InstanceNumber-". Consumers matching names to keys must allow for this.
-                        dicomFileETL.Name = "Instance-" + instanceNumber + ".dcm";
+                        dicomFileETL.Name = fileName;
                         dicomFileETL.FileExtention = ".dcm";
 
                         SendQueue(new QueueDicomFileETL { File = dicomFileETL, UserId = userId, UploadId = uploadId, Type = type });
