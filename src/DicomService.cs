@@ -543,7 +543,7 @@ namespace DICOM
                                     SopInstanceUid = rp.Dataset.GetString(DicomTag.SOPInstanceUID),
                                     SeriesInstanceUid = rp.Dataset!.GetString(DicomTag.SeriesInstanceUID),
                                     Modality = rp.Dataset!.GetString(DicomTag.Modality),
-                                    SopClassUid = rp.Dataset!.GetString(DicomTag.SOPClassUID),
+                                    SopClassUid = rp.Dataset!.GetString(DicomTag.SOPClassUID),                                    
                                     Level = DicomLevel.Instance,
                                     InstanceNumber = rp.Dataset!.Contains(DicomTag.InstanceNumber) && !string.IsNullOrWhiteSpace(rp.Dataset.GetString(DicomTag.InstanceNumber))
                                         ? rp.Dataset.GetString(DicomTag.InstanceNumber)

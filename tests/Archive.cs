@@ -45,12 +45,13 @@ namespace DICOM.Tests
             var ids = new string[2];
             for (int i = 0; i < 2; i++)
             {
-                var tags = new Dictionary<string, string>
+                var tags = new Dictionary<string, object>
                 {
                     ["PatientID"] = PatientId, ["PatientName"] = "DOE^JANE", ["PatientSex"] = "F", ["PatientBirthDate"] = "19800102",
                     ["StudyInstanceUID"] = StudyUid, ["StudyDate"] = "20240305", ["StudyDescription"] = "CHEST",
                     ["SeriesInstanceUID"] = SeriesUids[i], ["SeriesNumber"] = (i + 1).ToString(), ["Modality"] = "OT",
-                    ["SOPInstanceUID"] = InstanceUids[i], ["SOPClassUID"] = SopClassUid, ["InstanceNumber"] = (i + 1).ToString()
+                    ["SOPInstanceUID"] = InstanceUids[i], ["SOPClassUID"] = SopClassUid, ["InstanceNumber"] = (i + 1).ToString(),
+                    ["ProcedureCodeSequence"] = new[] { new { CodeValue = "C1", CodeMeaning = "CHEST XR" } }
                 };
                 var answer = await Post("/tools/create-dicom", Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { Tags = tags, Force = true })));
                 ids[i] = (string)answer["ID"];

@@ -67,11 +67,6 @@ namespace DICOM.Tests
             Assert.Equal((key, "InstanceNumber-1.dcm", 11, 5), ((string)message["File"]["Key"], (string)message["File"]["Name"], (int)message["UserId"], (int)message["UploadId"]));
 
             Assert.False(await DicomService.DownloadInstance(User, Password, Api, PatientId, StudyUid, SeriesUids[0], "no-such-instance", "1", "Rest", 11, 5, ETLType.Dicom));
-        }
-
-        [Fact]
-        public async Task UploadRefusesAKeyOutsideTheTempFolder()
-        {
             Assert.False(await DicomService.UploadInstanceToS3(11, "a/../../x", "x", [1, 2, 3]));
             Assert.False(File.Exists(Path.GetFullPath(Path.Combine(Path.GetTempPath(), "..", "x"))));
             Assert.Null(await S3Object(11, "a/../../x"));

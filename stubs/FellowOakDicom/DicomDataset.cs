@@ -42,7 +42,7 @@ namespace FellowOakDicom
 
         private DicomUID(string uid) => UID = uid;
 
-        public static DicomUID Parse(string uid) => new DicomUID(uid.Trim());
+        public static DicomUID Parse(string uid) => new DicomUID(uid);
 
         public override string ToString() => UID;
     }
