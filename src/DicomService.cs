@@ -30,15 +30,14 @@ namespace DICOM
         private static List<FileETL> dicomFileETLs = [];
         public static IDicomClient DicomClient;
 
-        public static async void SetupCStoreRequestHandler(string name, int userId, int uploadId, ETLType type)
+        public static async void SetupCStoreRequestHandler(IDicomClient dicomClient, string name, int userId, int uploadId, ETLType type)
         {
             try
             {
-                // This assignment replaces any handler set by an earlier call on the shared static
-                // client. The name, userId, uploadId and type captured here then apply to every
-                // C-STORE that arrives until the next call, so overlapping retrievals for
-                // different users or uploads share whichever handler was installed last.
-                DicomClient.OnCStoreRequest = async (DicomCStoreRequest request) =>
+                // The handler goes on the client that sends the retrieve. It replaces any handler
+                // set earlier on that client, so retrievals that overlap on one client share
+                // whichever handler was installed last.
+                dicomClient.OnCStoreRequest = async (DicomCStoreRequest request) =>
                 {
                     Console.WriteLine($"Received C-STORE request for SOP Instance UID: {request.SOPInstanceUID}");
                     
@@ -71,7 +70,11 @@ namespace DICOM
                             SendQueue(new QueueDicomFileETL { File = dicomFileETL, UserId = userId, UploadId = uploadId, Type = type });
 
                             Console.WriteLine("Stored DICOM file at S3");
-                        }                                                
+                        }
+                        else
+                        {
+                            return new DicomCStoreResponse(request, DicomStatus.ProcessingFailure);
+                        }
                     }
                     else
                     {
@@ -81,10 +84,10 @@ namespace DICOM
                         SendQueue(new QueueDicomFileETL { File = dicomFileETL, Status = DicomUploadStatus.Error, UserId = userId, UploadId = uploadId, Type = type });
 
                         Console.WriteLine($"Error C-STORE request for SOP Instance UID: {request.SOPInstanceUID}");
+                        return new DicomCStoreResponse(request, DicomStatus.ProcessingFailure);
                     }
-                    // The reply is Success in every path: when the dataset is null, when the
-                    // upload returns false, and after an error has been queued. The sending node
-                    // therefore never learns from this reply whether the file was stored.
+                    // Success is replied only once the file is stored. A missing dataset or a failed
+                    // upload is answered with a failure, so the sending node learns it was not stored.
                     return new DicomCStoreResponse(request, DicomStatus.Success);
                 };
             }
@@ -146,23 +149,25 @@ namespace DICOM
         {
             try
             {
-                // Registering this node as a modality on the archive is attempted first. The echo
-                // and the client creation go ahead whether or not registration succeeded.
+                // Registering this node as a modality on the archive is attempted first. The client
+                // is returned only if registration and the echo both succeeded.
                 bool addModality = await AddModality(user, password, urlApi, modalityName, host, port, callingAet);
 
-                // This replaces the shared static client. Every later C-FIND, C-GET and the
-                // C-STORE handler act on the most recently created client.
+                // This replaces the shared static client. C-FIND, C-GET and the C-STORE handler act
+                // on the client that their caller passes in.
                 DicomClient = DicomClientFactory.Create(dicomServer, dicomPort, Settings.DICOMTLS, callingAet, calledAet);
 
                 string result = string.Empty;
+                bool verified = false;
                 var request = new DicomCEchoRequest();
-                // The outcome text is only kept in a local. Callers see success or failure only
-                // through a null return on exceptions.
+                // The outcome text is only kept in a local. Callers see a failed registration, a
+                // failed echo or an exception as a null return.
                 request.OnResponseReceived = (rq, rp) =>
                 {
                     if (rp.Status == DicomStatus.Success)
                     {
                         result = $"Echo succeeded - Connection verified!";
+                        verified = true;
                         return;
                     }
 
@@ -173,7 +178,7 @@ namespace DICOM
                 await DicomClient.AddRequestAsync(request);
                 await DicomClient.SendAsync();
 
-                return DicomClient;
+                return addModality && verified ? DicomClient : null;
             }
             catch (Exception ex)
             {                
@@ -625,9 +630,9 @@ namespace DICOM
             }
         }
 
-        public static async Task SendCGetRequestAsync(IDicomClient DicomClient, string name, int user, string studyInstanceUID, string seriesInstanceUID, string SOPInstanceUID, string SOPClassUID, int uploadId, ETLType type)
+        public static async Task<bool> SendCGetRequestAsync(IDicomClient DicomClient, string name, int user, string studyInstanceUID, string seriesInstanceUID, string SOPInstanceUID, string SOPClassUID, int uploadId, ETLType type)
         {
-            SetupCStoreRequestHandler(name, user, uploadId, type);
+            SetupCStoreRequestHandler(DicomClient, name, user, uploadId, type);
 
             try
             {
@@ -637,8 +642,8 @@ namespace DICOM
                 var request = new DicomCGetRequest(studyInstanceUID, seriesInstanceUID, SOPInstanceUID, DicomPriority.Medium); //Low Medium High
 
                 // A missing SOP Class UID means no presentation context can be built, so no
-                // request is sent and only a message is logged. DicomUID.Parse still runs on any
-                // non-blank value.
+                // request is sent, a message is logged and false is returned. DicomUID.Parse still
+                // runs on any non-blank value.
                 if (!string.IsNullOrWhiteSpace(SOPClassUID))
                 {                    
                     var dicomUID = DicomUID.Parse(SOPClassUID);
@@ -658,15 +663,18 @@ namespace DICOM
                     };
                     await DicomClient.AddRequestAsync(request);
                     await DicomClient.SendAsync();
+                    return true;
                 }
                 else
                 {
                     Console.WriteLine("An error occurred during C-GET request: No SOP Class UID provided");
+                    return false;
                 }
             }
             catch (Exception ex)
             {
                 Console.WriteLine("An error occurred during C-GET request");
+                return false;
             }
         }
 
@@ -675,12 +683,12 @@ namespace DICOM
         /// This returns the number of entries in the archive's instance list, or null on any HTTP
         /// or parse failure.
         /// </summary>
-        public static async Task<int?> GetInstanceCountAsync(string ApiUrl)
+        public static async Task<int?> GetInstanceCountAsync(string user, string password, string ApiUrl)
         {
             try
             {
                 var client = new HttpClient();
-                var byteArray = Encoding.ASCII.GetBytes("<username>:<password>");
+                var byteArray = Encoding.ASCII.GetBytes($"{user}:{password}");
                 var credentials = Convert.ToBase64String(byteArray);
 
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", credentials);
@@ -1187,10 +1195,9 @@ namespace DICOM
 
                         Console.WriteLine("Stored DICOM file at S3");
                     }
-                    // True reports only that the HTTP download succeeded. The upload result
-                    // decides just whether a queue message is sent, so a failed upload still
-                    // returns true.
-                    return true;
+                    // True reports that the file was downloaded, stored and queued. A failed upload
+                    // returns false and sends no message.
+                    return uploadResult;
                 }
                 else
                 {

@@ -26,7 +26,7 @@ namespace DICOM.Tests
         public const string Api = "http://localhost:8042";
         public const string User = "orthanc";
         public const string Password = "orthanc";
-        public static readonly HttpClient Http = new();
+        public static readonly HttpClient Http = new() { DefaultRequestHeaders = { Authorization = new("Basic", Convert.ToBase64String(Encoding.ASCII.GetBytes(User + ":" + Password))) } };
 
         public static readonly string PatientId = "P-" + Guid.NewGuid().ToString("N")[..12];
         public static readonly string StudyUid = NewUid();
@@ -69,8 +69,8 @@ namespace DICOM.Tests
 
         public static async Task<string> Get(string path) => await Http.GetStringAsync(Api + path);
 
-        public static Task<IDicomClient> Connect(int port = 4242) =>
-            DicomService.SendCEchoRequestAsync(User, Password, "127.0.0.1", port, "ORTHANC", "dicomsvc", "127.0.0.1", 11112, "DICOMSVC", Api);
+        public static Task<IDicomClient> Connect(int port = 4242, string password = Password) =>
+            DicomService.SendCEchoRequestAsync(User, password, "127.0.0.1", port, "ORTHANC", "dicomsvc", "127.0.0.1", 11112, "DICOMSVC", Api);
 
         public static string Key(string name, int instanceNumber) =>
             $"{name}/Patient-{PatientId}/Study-{StudyUid}/Series-{SeriesUids[instanceNumber - 1]}/InstanceNumber-{instanceNumber}.dcm";
@@ -89,6 +89,21 @@ namespace DICOM.Tests
             catch (AmazonS3Exception)
             {
                 return null;
+            }
+        }
+
+        // Runs a call while S3 is out of reach, as when the storage service is down.
+        public static async Task WithoutS3(Func<Task> call)
+        {
+            string url = Settings.S3ServiceUrl;
+            Settings.S3ServiceUrl = "http://127.0.0.1:1";
+            try
+            {
+                await call();
+            }
+            finally
+            {
+                Settings.S3ServiceUrl = url;
             }
         }
 

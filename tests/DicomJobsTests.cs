@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
@@ -20,6 +22,7 @@ namespace DICOM.Tests
             Assert.Contains("dicomsvc", await Get("/modalities"));
 
             Assert.Null(await Connect(port: 1));
+            Assert.Null(await Connect(password: "wrong"));
         }
 
         [Fact]
@@ -72,6 +75,7 @@ namespace DICOM.Tests
             const string queue = Consts.ProducerQueueName.QueueRenriRiaSaveETLInstances;
             Purge(queue);
             var client = await Connect();
+            await Connect(); // a later connection replaces the shared client; this retrieve still runs on the first
             await DicomService.SendCGetRequestAsync(client, "Get", 12, StudyUid, SeriesUids[0], InstanceUids[0], SopClassUid, 6, ETLType.Dicom);
 
             string key = Key("Get", 1);
@@ -83,6 +87,21 @@ namespace DICOM.Tests
             await DicomService.SendCGetRequestAsync(client, "NoClass", 12, StudyUid, SeriesUids[0], InstanceUids[0], "", 6, ETLType.Dicom);
             Assert.Null(await S3Object(12, Key("NoClass", 1)));
             Assert.Empty(Messages(queue));
+
+            // The archive learns that a file it sent could not be stored.
+            var log = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(log);
+            try
+            {
+                await WithoutS3(() => DicomService.SendCGetRequestAsync(client, "Down", 12, StudyUid, SeriesUids[0], InstanceUids[0], SopClassUid, 6, ETLType.Dicom));
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            Assert.Contains("Response Status: ", log.ToString());
+            Assert.DoesNotContain("Response Status: Success", log.ToString());
         }
 
         [Fact]

@@ -49,7 +49,7 @@ namespace DICOM.Tests
             string patientArchiveId = (await DicomService.LoadPatients(User, Password, Api)).Single(p => p.PatientId == PatientId).Id;
 
             Assert.Equal(2, await DicomService.CountAllInstancesInPatient(User, Password, Api, patientArchiveId));
-            Assert.True(await DicomService.GetInstanceCountAsync(Api) >= 2);
+            Assert.True(await DicomService.GetInstanceCountAsync(User, Password, Api) >= 2);
             var instances = await DicomService.AllInstancesInPatient(User, Password, Api, patientArchiveId);
             Assert.Equal(InstanceUids.OrderBy(u => u), instances.Select(i => i.SopInstanceUid).OrderBy(u => u));
         }
@@ -66,6 +66,8 @@ namespace DICOM.Tests
             var message = Assert.Single(Messages(queue));
             Assert.Equal((key, "InstanceNumber-1.dcm", 11, 5), ((string)message["File"]["Key"], (string)message["File"]["Name"], (int)message["UserId"], (int)message["UploadId"]));
 
+            await WithoutS3(async () => Assert.False(await DicomService.DownloadInstance(User, Password, Api, PatientId, StudyUid, SeriesUids[0], InstanceIds[0], "1", "Down", 11, 5, ETLType.Dicom)));
+            Assert.Empty(Messages(queue));
             Assert.False(await DicomService.DownloadInstance(User, Password, Api, PatientId, StudyUid, SeriesUids[0], "no-such-instance", "1", "Rest", 11, 5, ETLType.Dicom));
             Assert.False(await DicomService.UploadInstanceToS3(11, "a/../../x", "x", [1, 2, 3]));
             Assert.False(File.Exists(Path.GetFullPath(Path.Combine(Path.GetTempPath(), "..", "x"))));

@@ -8,7 +8,7 @@ namespace FellowOakDicom.Network
     public class DicomStatus
     {
         public static readonly DicomStatus Success = new(0x0000);
-        internal static readonly DicomStatus ProcessingFailure = new(0x0110);
+        public static readonly DicomStatus ProcessingFailure = new(0x0110);
 
         internal readonly ushort Code;
 
