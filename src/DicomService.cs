@@ -206,7 +206,7 @@ namespace DICOM
                         rp.Dataset.Contains(DicomTag.PatientID) &&
                         !string.IsNullOrWhiteSpace(rp.Dataset.GetString(DicomTag.PatientID)))
                     {
-                        var patients = new DicomPatient
+                        var patient = new DicomPatient
                         {
                             PatientId = rp.Dataset.GetString(DicomTag.PatientID),
                             PatientName = rp.Dataset.GetString(DicomTag.PatientName),
@@ -215,7 +215,7 @@ namespace DICOM
                             Level = DicomLevel.Patients
                         };
 
-                        Patients.Add(patients);
+                        Patients.Add(patient);
                     }
                 };
 
@@ -630,9 +630,9 @@ namespace DICOM
             }
         }
 
-        public static async Task<bool> SendCGetRequestAsync(IDicomClient DicomClient, string name, int user, string studyInstanceUID, string seriesInstanceUID, string SOPInstanceUID, string SOPClassUID, int uploadId, ETLType type)
+        public static async Task<bool> SendCGetRequestAsync(IDicomClient DicomClient, string name, int userId, string studyInstanceUID, string seriesInstanceUID, string SOPInstanceUID, string SOPClassUID, int uploadId, ETLType type)
         {
-            SetupCStoreRequestHandler(DicomClient, name, user, uploadId, type);
+            SetupCStoreRequestHandler(DicomClient, name, userId, uploadId, type);
 
             try
             {
@@ -1142,9 +1142,9 @@ namespace DICOM
                 
                 // The same user-id prefix as the byte-array overload. The temp path is still built
                 // from the unprefixed key.
-                var key1 = StringLibs.JoinPaths(userId.ToString(), key);
+                var objectKey = StringLibs.JoinPaths(userId.ToString(), key);
                 // Upload to S3
-                bool result = await S3.UploadFileAsync(S3.GetBucketName(userId, BucketType.DICOM), key1, tempFilePath, fileName);
+                bool result = await S3.UploadFileAsync(S3.GetBucketName(userId, BucketType.DICOM), objectKey, tempFilePath, fileName);
                 
                 // Clean up the temporary file
                 File.Delete(tempFilePath);
