@@ -16,7 +16,7 @@ namespace DICOM.Tests
         public DicomJobsTests() => Seed();
 
         [Fact]
-        public async Task J1_RegistersTheNodeAndEchoes()
+        public async Task RegistersTheNodeAndEchoes()
         {
             Assert.NotNull(await Connect());
             Assert.Contains("dicomsvc", await Get("/modalities"));
@@ -26,7 +26,7 @@ namespace DICOM.Tests
         }
 
         [Fact]
-        public async Task J2_FindsPatients()
+        public async Task FindsPatients()
         {
             var client = await Connect();
             var patient = Assert.Single(await DicomService.SendCFindPatientsRequestAsync(client, PatientId, null));
@@ -36,7 +36,7 @@ namespace DICOM.Tests
         }
 
         [Fact]
-        public async Task J3_FindsStudies()
+        public async Task FindsStudies()
         {
             var client = await Connect();
             var study = Assert.Single(await DicomService.SendCFindStudyRequestAsync(PatientId, client));
@@ -46,7 +46,7 @@ namespace DICOM.Tests
         }
 
         [Fact]
-        public async Task J4_FindsSeries()
+        public async Task FindsSeries()
         {
             var client = await Connect();
             var series = await DicomService.SendCFindSeriesRequestAsync(StudyUid, client);
@@ -56,7 +56,7 @@ namespace DICOM.Tests
         }
 
         [Fact]
-        public async Task J5_FindsInstances()
+        public async Task FindsInstances()
         {
             var client = await Connect();
             var instance = Assert.Single(await DicomService.SendCFindInstanceRequestAsync(StudyUid, SeriesUids[1], client));
@@ -70,7 +70,7 @@ namespace DICOM.Tests
         }
 
         [Fact]
-        public async Task J6_RetrievesAnInstanceIntoS3AndQueuesIt()
+        public async Task RetrievesAnInstanceIntoS3AndQueuesIt()
         {
             const string queue = Consts.ProducerQueueName.QueueRenriRiaSaveETLInstances;
             Purge(queue);
@@ -105,7 +105,7 @@ namespace DICOM.Tests
         }
 
         [Fact]
-        public async Task J7_QueuesFoundLists()
+        public async Task QueuesFoundLists()
         {
             async Task<JToken> Sent(string queue, System.Func<Task> send)
             {

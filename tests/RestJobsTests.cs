@@ -13,7 +13,7 @@ namespace DICOM.Tests
         public RestJobsTests() => Seed();
 
         [Fact]
-        public async Task J8_VerifiesTheLinkAndRemovesTheNode()
+        public async Task VerifiesTheLinkAndRemovesTheNode()
         {
             Assert.True(await DicomService.VerifyConnection(User, Password, Api));
             Assert.False(await DicomService.VerifyConnection(User, Password, "http://127.0.0.1:1"));
@@ -25,7 +25,7 @@ namespace DICOM.Tests
         }
 
         [Fact]
-        public async Task J9_BrowsesPatientStudiesSeriesAndInstances()
+        public async Task BrowsesPatientStudiesSeriesAndInstances()
         {
             var patient = (await DicomService.LoadPatients(User, Password, Api)).Single(p => p.PatientId == PatientId);
             Assert.Equal(("DOE^JANE", "F", "19800102", DicomLevel.Patients), (patient.PatientName, patient.PatientSex, patient.PatientBirthDate, patient.Level));
@@ -44,7 +44,7 @@ namespace DICOM.Tests
         }
 
         [Fact]
-        public async Task J10_CountsAndListsThePatientsInstances()
+        public async Task CountsAndListsThePatientsInstances()
         {
             string patientArchiveId = (await DicomService.LoadPatients(User, Password, Api)).Single(p => p.PatientId == PatientId).Id;
 
@@ -55,7 +55,7 @@ namespace DICOM.Tests
         }
 
         [Fact]
-        public async Task J11_ImportsAnInstanceIntoS3AndQueuesIt()
+        public async Task ImportsAnInstanceIntoS3AndQueuesIt()
         {
             const string queue = Consts.ProducerQueueName.QueueRenriRiaSaveETLInstances;
             Purge(queue);
